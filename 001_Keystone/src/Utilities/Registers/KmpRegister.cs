@@ -78,6 +78,16 @@ namespace Keystone.Utilities.Registers
             BigEndian = bigEndian;
         }
 
+        /// <summary>
+        /// The register as it goes on the wire: id (2), unit, length, sign/exponent, value.
+        /// </summary>
+        public List<byte> ToList()
+        {
+            List<byte> list = new List<byte> { (byte)( RegisterId >> 8 ), (byte)RegisterId, Unit, Length, SignExponent };
+            list.AddRange( RegisterValue );
+            return list;
+        }
+
         public RegisterType RegisterType
         {
             get

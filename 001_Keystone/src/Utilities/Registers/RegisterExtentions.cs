@@ -26,17 +26,17 @@ namespace Keystone.Utilities.Registers
         }
 
         /// <summary>
-        /// The year is cast to a byte, so only its low eight bits are kept.
+        /// Four value bytes: a leading zero, then year (two digits), month and day.
         /// </summary>
         public static Register ToKmpDato1(this DateTime dt)
         {
             Register reg;
             reg = new Register();
             reg.Unit = (byte)RegisterUnit.dato1;
-            reg.Id = 1002;
+            reg.Id = 1003;
             reg.SignExp = 0;
             reg.Value.Add( (byte)0 );
-            reg.Value.Add( (byte)dt.Year );
+            reg.Value.Add( (byte)( dt.Year % 100 ) );
             reg.Value.Add( (byte)dt.Month );
             reg.Value.Add( (byte)dt.Day );
             return reg;
@@ -78,8 +78,8 @@ namespace Keystone.Utilities.Registers
             if ( countPrFormat > lb.Count ) throw new ArgumentOutOfRangeException();
 
             List<Register> l = new List<Register>();
-            // Step = header 5 + length + countPrFormat * length.
-            for ( int i = 0; i < lb.Count; i = i + ( 5 + lb[i + 3] + ( countPrFormat * lb[i + 3] ) ) )
+            // Step = header 5 + countPrFormat * length.
+            for ( int i = 0; i < lb.Count; i = i + ( 5 + ( countPrFormat * lb[i + 3] ) ) )
             {
                 for ( int j = 0; j < countPrFormat*lb[i + 3]; j = j + lb[i+3])
                 {

@@ -1,0 +1,8 @@
+namespace Keystone.Protocol.Frame
+{
+    public enum FrameType
+    {
+        Sync,
+        Async
+    }
+}

@@ -1,0 +1,10 @@
+namespace Keystone.Utilities.Registers
+{
+    public enum RegisterType
+    {
+        Unknown,
+        Decimal,
+        DateTime,
+        String
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for System.Management's ManagementObjectCollection: the instances of one WMI class.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace System.Management
+{
+    public class ManagementObjectCollection : IEnumerable
+    {
+        private readonly List<ManagementObject> _objects;
+
+        internal ManagementObjectCollection(List<ManagementObject> objects)
+        {
+            _objects = objects;
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return _objects.GetEnumerator();
+        }
+    }
+}
