@@ -80,12 +80,15 @@ namespace Keystone.Tests
             Assert.False(meter.GetType(out List<byte> type, out string error, out string trace));
 
             meter.SetExtendedAddress(0x1234, 0x0001, ExtendedRevision.Revision1);
+            meter.Timeout = 2000;
             meter.GetSerialNo(out List<byte> serial);
             Assert.Equal(1234567u, serial.ToUInt(0));
             meter.SetExtendedAddress(0x1235, 0x0001, ExtendedRevision.Revision2);
+            meter.Timeout = 300;
             Assert.False(meter.GetSerialNo(out serial, out error, out trace));
 
             meter.SetBasicAddress(63);
+            meter.Timeout = 2000;
             meter.GetType(out type);
             Assert.Equal(3, type.Count);
         }
@@ -101,6 +104,7 @@ namespace Keystone.Tests
             Assert.Contains("GetType", timeout.Message);
 
             meter.SetBasicAddress(63);
+            meter.Timeout = 2000;
             KeystoneException refused = Assert.Throws<KeystoneException>(() => meter.WriteEeprom(0x1111, 0, new List<byte> { 1 }));
             Assert.Equal(Status.Nack, refused.Status);
             Assert.False(meter.WriteEeprom(0x1111, 0, new List<byte> { 1 }, out string error, out string trace));
@@ -120,6 +124,7 @@ namespace Keystone.Tests
             Assert.Empty(communication.ErrorList);
 
             Assert.True(communication.SetBasicAddress(63));
+            communication.Timeout = 2000;
             ManualResetEvent ready = new ManualResetEvent(false);
             communication.AsyncFramesReady += status => ready.Set();
             communication.Send(new AplFrame(Command.GetSerialNo));

@@ -24,6 +24,8 @@ namespace Keystone.Tests
             {
                 Thread.Sleep(50);
             }
+            // The first answer waits for the stand-in to start.
+            Module(10000).GetType(out System.Collections.Generic.List<byte> type);
         }
 
         public string Port { get; }

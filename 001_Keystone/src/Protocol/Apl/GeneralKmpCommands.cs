@@ -19,34 +19,12 @@ namespace Keystone.Protocol.Apl
 
         public Status GetType(List<byte> typeNo)
         {
-            AplFrame frame = new AplFrame(Command.GetType);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.GetType)
-                    throw new KeystoneException("GetType error");
-
-                typeNo.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(new AplFrame(Command.GetType), typeNo);
         }
 
         public Status GetSerialNumber(List<byte> serialNo)
         {
-            AplFrame frame = new AplFrame(Command.GetSerialNo);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.GetSerialNo)
-                    throw new KeystoneException("GetSerialNo error");
-
-                serialNo.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(new AplFrame(Command.GetSerialNo), serialNo);
         }
 
         public Status ReadEeprom(ushort startAddress, byte numberOfBytes, List<byte> data)
@@ -54,33 +32,15 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.ReadEeprom);
             frame.AddParameter(startAddress);
             frame.AddParameter(numberOfBytes);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.ReadEeprom)
-                    throw new KeystoneException("ReadEeprom error");
-
-                data.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(frame, data);
         }
 
-        /// <summary>
-        /// The byte count is sent as one byte, so data must not exceed 255 bytes.
-        /// </summary>
         public Status WriteEeprom(ushort password, ushort startAddress, List<byte> data)
         {
             AplFrame frame = new AplFrame(Command.WriteEeprom);
             frame.AddParameter(password);
             frame.AddParameter(startAddress);
-            frame.AddParameter((byte)data.Count);
-            frame.Parameters.AddRange(data);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            return answer.Status;
+            return Write(frame, data);
         }
 
         public Status ReadEepromExtended(uint startAddress, byte numberOfBytes, List<byte> data)
@@ -88,17 +48,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.ReadEepromExtended);
             frame.AddParameter(startAddress);
             frame.AddParameter(numberOfBytes);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.ReadEepromExtended)
-                    throw new KeystoneException("ReadEepromExtended error");
-
-                data.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(frame, data);
         }
 
         public Status WriteEepromExtended(ushort password, uint startAddress, List<byte> data)
@@ -106,12 +56,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.WriteEepromExtended);
             frame.AddParameter(password);
             frame.AddParameter(startAddress);
-            frame.AddParameter((byte)data.Count);
-            frame.Parameters.AddRange(data);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            return answer.Status;
+            return Write(frame, data);
         }
 
         public Status ReadFlash(uint startAddress, byte numberOfBytes, List<byte> data)
@@ -119,17 +64,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.ReadFlash);
             frame.AddParameter(startAddress);
             frame.AddParameter(numberOfBytes);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.ReadFlash)
-                    throw new KeystoneException("ReadFlash error");
-
-                data.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(frame, data);
         }
 
         public Status WriteFlash(ushort password, uint startAddress, List<byte> data)
@@ -137,12 +72,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.WriteFlash);
             frame.AddParameter(password);
             frame.AddParameter(startAddress);
-            frame.AddParameter((byte)data.Count);
-            frame.Parameters.AddRange(data);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            return answer.Status;
+            return Write(frame, data);
         }
 
         public Status ReadRam(ushort startAddress, byte numberOfBytes, List<byte> data)
@@ -150,17 +80,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.ReadRam);
             frame.AddParameter(startAddress);
             frame.AddParameter(numberOfBytes);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.ReadRam)
-                    throw new KeystoneException("ReadRam error");
-
-                data.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(frame, data);
         }
 
         public Status WriteRam(ushort password, ushort startAddress, List<byte> data)
@@ -168,12 +88,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.WriteRam);
             frame.AddParameter(password);
             frame.AddParameter(startAddress);
-            frame.AddParameter((byte)data.Count);
-            frame.Parameters.AddRange(data);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            return answer.Status;
+            return Write(frame, data);
         }
 
         public Status WriteTestData(ushort password, ushort startAddress, List<byte> data)
@@ -181,12 +96,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.WriteTestData);
             frame.AddParameter(password);
             frame.AddParameter(startAddress);
-            frame.AddParameter((byte)data.Count);
-            frame.Parameters.AddRange(data);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            return answer.Status;
+            return Write(frame, data);
         }
 
         public Status Reset(ushort password)
@@ -231,17 +141,7 @@ namespace Keystone.Protocol.Apl
             AplFrame frame = new AplFrame(Command.GetRegister);
             frame.AddParameter((byte)registerIds.Count);
             frame.AddParameter(registerIds);
-
-            AplFrame answer = _kmpCommunication.GetData(frame);
-
-            if (answer.Status == Status.Ack)
-            {
-                if (answer.Command != Command.GetRegister)
-                    throw new KeystoneException("GetRegister error");
-
-                registerBytes.AddRange(answer.Parameters);
-            }
-            return answer.Status;
+            return Read(frame, registerBytes);
         }
 
         /// <summary>
@@ -257,6 +157,34 @@ namespace Keystone.Protocol.Apl
             AplFrame answer = _kmpCommunication.GetData(frame);
 
             return answer.Status;
+        }
+
+        /// <summary>
+        /// Sends a request whose answer is data, and appends that data to the caller's list.
+        /// </summary>
+        private Status Read(AplFrame frame, List<byte> data)
+        {
+            AplFrame answer = _kmpCommunication.GetData(frame);
+
+            if (answer.Status == Status.Ack)
+            {
+                if (answer.Command != frame.Command)
+                    throw new KeystoneException(frame.Command + " error");
+
+                data.AddRange(answer.Parameters);
+            }
+            return answer.Status;
+        }
+
+        /// <summary>
+        /// Sends a write request: the byte count (one byte, so at most 255), then the data.
+        /// </summary>
+        private Status Write(AplFrame frame, List<byte> data)
+        {
+            frame.AddParameter((byte)data.Count);
+            frame.Parameters.AddRange(data);
+
+            return _kmpCommunication.GetData(frame).Status;
         }
     }
 }
