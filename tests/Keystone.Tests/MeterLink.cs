@@ -41,6 +41,7 @@ namespace Keystone.Tests
         {
             _socat.Kill(true);
             _socat.WaitForExit();
+            File.Delete(Port);
         }
     }
 }
