@@ -147,6 +147,7 @@ namespace Keystone.Tests
             {
                 KeystoneBaseModule meter = new KeystoneBaseModule(_link.Port, 1200, 0, 2000, StopBits.Two, type => new ConsoleLogger(type, FrameLayer.DLL));
                 meter.GetType(out List<byte> type);
+                new ConsoleLogger(typeof(LinkTests), FrameLayer.APL).Error(new InvalidOperationException("bad {value} in {0}"));
             }
             finally
             {
@@ -156,6 +157,7 @@ namespace Keystone.Tests
             Assert.Contains("$FRAME from |KmpDataLink|", output.ToString());
             Assert.Contains("Sending frame Start: 80 Address: 3F Command: GetType Data:", output.ToString());
             Assert.Contains("Frame not logged: PHL", output.ToString());
+            Assert.Contains("bad {value} in {0}", output.ToString());
 
             StringWriter debug = new StringWriter();
             TextWriterTraceListener capture = new TextWriterTraceListener(debug);

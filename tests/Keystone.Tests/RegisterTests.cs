@@ -51,6 +51,8 @@ namespace Keystone.Tests
             Assert.Equal(2, reg.NumberOfDecimals);
             reg.SignExp = 0x02;
             Assert.Equal(30000m, reg.ToDecimal());
+            reg.SignExp = 0x00;
+            Assert.Equal(11265m, reg.ToDecimal(false));
             reg.Value.AddRange(new byte[9]);
             Assert.Throws<ArithmeticException>(() => reg.ToDecimal());
         }
@@ -65,6 +67,7 @@ namespace Keystone.Tests
             Assert.Equal(new List<byte> { 0x00, 0x3C, 0x08, 0x04, 0x43, 0x00, 0x01, 0xE2, 0x40 }, energy.ToList());
             energy.SignExponent = 0x83;
             Assert.Equal(-123456000m, energy.ConvertToDecimal());
+            Assert.Equal(300m, new KmpRegister(1, 51, 2, 0, new List<byte> { 0x2C, 0x01 }, false).ConvertToDecimal());
 
             // 261213 = 0x03FC5D, read as the number yymmdd.
             KmpRegister date = new KmpRegister(1003, (byte)RegisterUnit.dato1, 4, 0, new List<byte> { 0x00, 0x03, 0xFC, 0x5D });

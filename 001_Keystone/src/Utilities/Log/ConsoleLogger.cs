@@ -34,9 +34,7 @@ namespace Keystone.Utilities.Log
             // The background colour is always reset to Black afterwards, not to the colour it had
             // before the call.
             Console.BackgroundColor = ConsoleColor.Red;
-            // The exception text is used as the format string, so braces in it make string.Format
-            // throw.
-            Console.WriteLine( FormatLogMessage( "ERROR", exception.ToString() ) );
+            Console.WriteLine( FormatLogMessage( "ERROR", "{0}", exception ) );
             Console.BackgroundColor = ConsoleColor.Black;
         }
 

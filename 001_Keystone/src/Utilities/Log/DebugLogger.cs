@@ -28,9 +28,7 @@ namespace Keystone.Utilities.Log
 
         public void Error( Exception exception )
         {
-            // The exception text is passed as the format string, so braces in it make
-            // string.Format throw.
-            Debug.WriteLine( FormatLogMessage( "ERROR", exception.ToString() ) );
+            Debug.WriteLine( FormatLogMessage( "ERROR", "{0}", exception ) );
         }
 
         public void Info( string format, params object[] args )

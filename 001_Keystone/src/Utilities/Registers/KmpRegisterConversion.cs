@@ -41,8 +41,9 @@ namespace Keystone.Utilities.Registers
             byte[] bt;
             BitArray bts;
 
-            // Left-pad with zeros to exactly eight bytes so BitConverter.ToUInt64 always has
-            // enough input, e.g. {0x01, 0x2C} becomes six zeros followed by 0x01 0x2C.
+            // Pad with zeros to exactly eight bytes so BitConverter.ToUInt64 always has enough
+            // input: in front of a big-endian value, e.g. {0x01, 0x2C} becomes six zeros followed
+            // by 0x01 0x2C, and after a little-endian one, which is inserted ahead of the zeros.
             for ( int i = 0; i < 8 - kmpRegister.RegisterValue.Count; i++ )
             {
                 l.Add( 0x00 );
@@ -50,7 +51,7 @@ namespace Keystone.Utilities.Registers
 
             for ( int i = 0; i < kmpRegister.RegisterValue.Count; i++ )
             {
-                l.Add( kmpRegister.RegisterValue[i] );
+                l.Insert( kmpRegister.BigEndian ? l.Count : i, kmpRegister.RegisterValue[i] );
             }
 
             v = ToUInt64( l, kmpRegister.BigEndian );

@@ -94,7 +94,8 @@ namespace Keystone.Utilities.Registers
             byte[] bt;
             BitArray bts;
 
-            // Leading zero padding fills the value to the eight bytes that the ulong read needs.
+            // Zero padding fills the value to the eight bytes that the ulong read needs: in front
+            // of a big-endian value, after a little-endian one (inserted ahead of the zeros).
             for ( int i = 0; i < 8 - Value.Count; i++ )
             {
                 l.Add( 0x00 );
@@ -102,7 +103,7 @@ namespace Keystone.Utilities.Registers
 
             for ( int i = 0; i < Value.Count; i++ )
             {
-                l.Add( Value[i] );
+                l.Insert( bigEndian ? l.Count : i, Value[i] );
             }
 
             v = ToUInt64( l, bigEndian );
