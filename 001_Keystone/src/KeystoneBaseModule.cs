@@ -541,7 +541,7 @@ namespace Keystone
                 }
                 else
                 {
-                    // The port is left open on this path.
+                    InternalClose();
                     throw new KeystoneException("Value is not the size of the register");
                 }
             }
@@ -591,12 +591,12 @@ namespace Keystone
                 // example, -12.34 with 2 decimals gives 1234, while the sign travels separately in
                 // bit 7 of SignExponent. Convert.ToUInt64 rounds any digits beyond those decimals.
                 ulong byteValue = Convert.ToUInt64(Math.Abs(Value) * (decimal)Math.Pow(10, kmpReg.NoDecimals()));
-                // ToByteArray returns exactly kmpReg.Length bytes, so the size check below only
-                // catches a length over 8, where GetRange throws first. Higher bytes that do not
-                // fit in the register are dropped without any error.
+                // ToByteArray returns exactly kmpReg.Length bytes and drops higher ones, so the
+                // check below refuses a value with bits above the register's length; a length
+                // over 8 makes GetRange throw first.
                 List<byte> byteArray = ToByteArray(byteValue, kmpReg.Length, true);
 
-                if (byteArray.Count == kmpReg.Length)
+                if (kmpReg.Length == 8 || byteValue >> (8 * kmpReg.Length) == 0)
                 {
                     kmpReg.RegisterValue.Clear();
                     kmpReg.RegisterValue.AddRange(byteArray);
@@ -605,6 +605,7 @@ namespace Keystone
                 }
                 else
                 {
+                    InternalClose();
                     throw new KeystoneException("Value is not the size of the register");
                 }
             }
@@ -642,7 +643,7 @@ namespace Keystone
                     ulong byteValue = Convert.ToUInt64(Math.Abs(Value) * (decimal)Math.Pow(10, kmpReg.NoDecimals()));
                     List<byte> byteArray = ToByteArray(byteValue, kmpReg.Length, true);
 
-                    if (byteArray.Count == kmpReg.Length)
+                    if (kmpReg.Length == 8 || byteValue >> (8 * kmpReg.Length) == 0)
                     {
                         kmpReg.RegisterValue.Clear();
                         kmpReg.RegisterValue.AddRange(byteArray);

@@ -5,7 +5,7 @@ using System.IO.Ports;
 
 namespace System.Management
 {
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string _className;
 
@@ -28,6 +28,11 @@ namespace System.Management
                 }));
             }
             return new ManagementObjectCollection(objects);
+        }
+
+        // Nothing native is held here; the real class releases its WMI handles.
+        public void Dispose()
+        {
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties;
 
@@ -15,6 +15,11 @@ namespace System.Management
         public object this[string propertyName]
         {
             get { return _properties[propertyName]; }
+        }
+
+        // Nothing native is held here; the real class releases its WMI handles.
+        public void Dispose()
+        {
         }
     }
 }

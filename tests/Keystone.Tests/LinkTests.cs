@@ -7,6 +7,7 @@ using System.Threading;
 using Keystone.Protocol;
 using Keystone.Protocol.Apl;
 using Keystone.Protocol.Dll;
+using Keystone.Protocol.Frame;
 using Keystone.Utilities.Log;
 using Keystone.Utilities.Ports;
 using Keystone.Utilities.Registers;
@@ -119,14 +120,19 @@ namespace Keystone.Tests
             int timeouts = 0;
             communication.TimeoutCallback = () => timeouts++;
             Assert.True(communication.SetBasicAddress(62));
+            ManualResetEvent ready = new ManualResetEvent(false);
+            communication.AsyncFramesReady += status => ready.Set();
+            communication.Send(new AplFrame(Command.GetSerialNo));
+            Assert.True(ready.WaitOne(2000));
+            Assert.Equal(Status.Timeout, communication.FrameList.Dequeue().Status);
             Assert.Equal(Status.Timeout, communication.GetData(new AplFrame(Command.GetType)).Status);
             Assert.Equal(3, timeouts);
-            Assert.Empty(communication.ErrorList);
+            // The sync timeouts take their own entries and leave the async one.
+            Assert.Equal(FrameType.Async, Assert.Single(communication.ErrorList).FrameType);
 
             Assert.True(communication.SetBasicAddress(63));
             communication.Timeout = 2000;
-            ManualResetEvent ready = new ManualResetEvent(false);
-            communication.AsyncFramesReady += status => ready.Set();
+            ready.Reset();
             communication.Send(new AplFrame(Command.GetSerialNo));
             Assert.True(ready.WaitOne(2000));
             Assert.Equal(new List<byte> { 0, 18, 214, 135 }, communication.FrameList.Dequeue().AplResponse.Parameters);

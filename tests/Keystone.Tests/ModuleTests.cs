@@ -51,12 +51,19 @@ namespace Keystone.Tests
             _meter.GetRegister(new List<ushort> { 379, 380 }, out registers);
             Assert.Equal(RegisterUnit.C, registers[0].RegisterUnit);
             Assert.Equal(new decimal[] { 70.25m, -1.50m }, registers.ConvertAll(r => r.ConvertToDecimal()));
+            // 700.00 needs three bytes: the two-byte register is refused and keeps its value.
+            Assert.Throws<KeystoneException>(() => _meter.UpdateRegister(Password, 379, 700m));
+            Assert.False(_meter.UpdateRegister(Password, 379, 700m, out error, out trace));
+            _meter.GetRegister(379, out KmpRegister kept);
+            Assert.Equal(70.25m, kept.ConvertToDecimal());
 
             KeystoneException refused = Assert.Throws<KeystoneException>(() => _meter.PutRegister(0x1111, put));
             Assert.Equal(Status.Nack, refused.Status);
             Assert.False(_meter.PutRegister(0x1111, put, out error, out trace));
             Assert.Contains("PutRegister", error);
             Assert.Throws<KeystoneException>(() => _meter.UpdateRegister(Password, 62, new List<byte> { 1 }));
+            // The port was closed: an open port refuses a new name.
+            Assert.True(_meter.SetComPort(_link.Port, out error), error);
             _meter.Close();
         }
 

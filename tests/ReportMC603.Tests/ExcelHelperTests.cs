@@ -29,7 +29,8 @@ namespace ReportMC603.Tests
                     new ExcelColumn(new List<object>() { "Абонент 12345678" }, "BC3"),
                     new ExcelColumn(new List<object>() { 12.5m, -0.25m }, "I12"),
                     new ExcelColumn(new List<object>() { 24 }, "AY12"),
-                    new ExcelColumn(new List<object>() { date }, "A12")
+                    new ExcelColumn(new List<object>() { date }, "A12"),
+                    new ExcelColumn(new List<object>() { "Итого" }, "A5")
                 };
 
                 ExcelHelper.UpdateCells(columns, fileName, sheetName);
@@ -51,6 +52,8 @@ namespace ReportMC603.Tests
                     Assert.Equal("-0.25", cells["I13"].CellValue.Text);
                     Assert.Equal(CellValues.Number, cells["AY12"].DataType.Value);
                     Assert.Equal("24", cells["AY12"].CellValue.Text);
+                    // Row 5 is written after rows 12 and 13, and still stands before them.
+                    Assert.Equal(new uint[] { 1, 3, 5, 12, 13 }, worksheetPart.Worksheet.Descendants<Row>().Select(r => r.RowIndex.Value));
 
                     // The date is a serial number that only the template's cell style 1 shows as a date.
                     Assert.Equal(1u, cells["A12"].StyleIndex.Value);

@@ -158,10 +158,10 @@ namespace ReportMC603.MC603
                     out ErrorMessage,
                     out StackTraceIfError);
 
-                // Only when every requested timestamp came back are records trimmed to those
-                // strictly between PreviousEnd and End; otherwise the full returned count is kept
-                // and bytFromRecord stays where the padding left it.
-                if (bSuccess && listTimeStamps.Count == bytNumberOfRecords)
+                // Whenever the timestamps came back, also fewer than requested from a short
+                // archive, records are trimmed to those strictly between PreviousEnd and End, so
+                // bytFromRecord does not stay where the padding left it.
+                if (bSuccess)
                 {
                     bytNumberOfRecords = 0;
                     int dayIndexOffset = -1;
@@ -304,7 +304,7 @@ namespace ReportMC603.MC603
                 if (bSuccess) bSuccess = GetLogLastEntryPastAbs(3, 1004, (ushort)(bytFromRecord), (ushort)(bytNumberOfRecords), out arrEnergyHeat_Element0Data_two1, out UnitId, ref OutOfRange, out ErrorMessage, out StackTraceIfError);
 
                 string CustomerNo = "";
-                if (bSuccess) bSuccess = ReadCustomerNo(out CustomerNo);
+                if (bSuccess) bSuccess = ReadCustomerNo(out CustomerNo, out ErrorMessage, out StackTraceIfError);
 
                 List<DateTime> arrHHR_LogData_two = new List<DateTime>();
                 List<decimal> arrVolumeHeat_Element0Data_two = new List<decimal>();
@@ -517,7 +517,7 @@ namespace ReportMC603.MC603
                 if (bSuccess) bSuccess = GetLogLastEntryPastAbs(3, 1004, (ushort)(bytFromRecord), (ushort)(bytNumberOfRecords), out arrVolumeWater_Element1Data_two, out UnitId, ref OutOfRange, out ErrorMessage, out StackTraceIfError);
 
                 string CustomerNo = "";
-                if (bSuccess) bSuccess = ReadCustomerNo(out CustomerNo);
+                if (bSuccess) bSuccess = ReadCustomerNo(out CustomerNo, out ErrorMessage, out StackTraceIfError);
 
                 if (bSuccess)
                 {
@@ -817,9 +817,11 @@ namespace ReportMC603.MC603
             return dif;
         }
 
-        private bool ReadCustomerNo(out string CustomerNo)
+        private bool ReadCustomerNo(out string CustomerNo, out string ErrorMessage, out string StackTraceIfError)
         {
             CustomerNo = "";
+            ErrorMessage = "";
+            StackTraceIfError = "";
 
             try
             {
@@ -839,10 +841,12 @@ namespace ReportMC603.MC603
                     CustomerNo = ((long)KmpRegisterConversion.ConvertToDecimal(arrRegisterData[0]) + (long)KmpRegisterConversion.ConvertToDecimal(arrRegisterData[1]) * 100000000).ToString("#");
                     return true;
                 }
+                ErrorMessage = error;
             }
-            catch
+            catch (Exception ex)
             {
-                
+                ErrorMessage = ex.Message;
+                StackTraceIfError = ex.StackTrace;
             }
             return false;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 using Keystone.Protocol.Dll;
@@ -19,6 +20,7 @@ namespace Keystone.Protocol.Apl
         private IDataLink _dataLink;
         private EventWaitHandle _waitHandle = new AutoResetEvent(false);
         private EventWaitHandle _asyncWaitHandle = new ManualResetEvent(false);
+        private readonly object _sendLock = new object();
         /// <summary>
         /// The count is raised once per frame sent and lowered once per answer or error, so a count
         /// of zero means no frame is outstanding.
@@ -69,8 +71,12 @@ namespace Keystone.Protocol.Apl
 
         public AplFrame GetData(AplFrame outgoing)
         {
-            // Blocks any async Send until this exchange finishes. Send waits on this handle.
-            _asyncWaitHandle.Reset();
+            // Blocks any async Send until this exchange finishes. Send waits on this handle under
+            // the same lock, so a Send already past the handle has counted and queued its frame.
+            lock (_sendLock)
+            {
+                _asyncWaitHandle.Reset();
+            }
             _retryCounter = 0;
             int blockCount = 0;
             // Retries + 1 attempts in total. For example, Retries = 2 allows up to 3 sends.
@@ -94,9 +100,10 @@ namespace Keystone.Protocol.Apl
                 {
                     Logger.Info("There was a timeout after {0} retries ", _retryCounter);
                     _retryCounter++;
-                    // Every timeout is expected to have queued an error frame, which is removed
+                    // Every timeout queues an error frame, the newest sync one, which is removed
                     // here, so the queue only keeps errors from other sources.
-                    KmpFrame error = ErrorList.Dequeue();
+                    KmpFrame error = ErrorList.Last(f => f.FrameType == FrameType.Sync);
+                    ErrorList = new Queue<KmpFrame>(ErrorList.Where(f => f != error));
                     Logger.Info("The timeout was of type: {0} ", error.FrameError);
                     TimeoutCallback?.Invoke();
                 } 
@@ -117,15 +124,17 @@ namespace Keystone.Protocol.Apl
 
         public void Send(AplFrame frame)
         {
-            
-            _asyncWaitHandle.WaitOne();
-            Logger.Frame(frame.ToList(), "Sending Apl frame as async ", FrameLayer.APL);
-            if (!_changeAddressWait.TryAddCount(1))
+            lock (_sendLock)
             {
-                _changeAddressWait.Reset(1);
+                _asyncWaitHandle.WaitOne();
+                Logger.Frame(frame.ToList(), "Sending Apl frame as async ", FrameLayer.APL);
+                if (!_changeAddressWait.TryAddCount(1))
+                {
+                    _changeAddressWait.Reset(1);
+                }
+                Logger.Info($"Sending async wait count is {_changeAddressWait.CurrentCount}");
+                _dataLink.Send(frame.ToList(), FrameType.Async);
             }
-            Logger.Info($"Sending async wait count is {_changeAddressWait.CurrentCount}");
-            _dataLink.Send(frame.ToList(), FrameType.Async);
         }
 
         public bool SetBasicAddress(byte destination)

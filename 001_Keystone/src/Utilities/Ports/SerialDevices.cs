@@ -15,12 +15,17 @@ namespace Keystone.Utilities.Ports
         public static List<string> SerialDeviceList()
         {
             List<string> lst = new List<string>();
-            ManagementClass cls = new ManagementClass( "Win32_SerialPort" );
-            ManagementObjectCollection coll = cls.GetInstances();
-            foreach ( ManagementObject obj in coll )
+            using ( ManagementClass cls = new ManagementClass( "Win32_SerialPort" ) )
+            using ( ManagementObjectCollection coll = cls.GetInstances() )
             {
-                // Each entry has the form "<deviceid>: <name>".
-                lst.Add( String.Format( "{0}: {1}", obj["deviceid"], obj["name"] ) );
+                foreach ( ManagementObject obj in coll )
+                {
+                    using ( obj )
+                    {
+                        // Each entry has the form "<deviceid>: <name>".
+                        lst.Add( String.Format( "{0}: {1}", obj["deviceid"], obj["name"] ) );
+                    }
+                }
             }
             return lst;
         }

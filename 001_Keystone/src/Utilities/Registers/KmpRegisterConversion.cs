@@ -18,8 +18,8 @@ namespace Keystone.Utilities.Registers
         public static byte NoDecimals(this KmpRegister kmpRegister)
         {
             // The low six bits of the sign/exponent byte hold the exponent, so the result is
-            // 0..63; the two sign bits are ignored here.
-            int exp = kmpRegister.SignExponent & 0x3F;
+            // 0..63 when bit 6 marks it negative; a positive exponent gives no decimals.
+            int exp = ( kmpRegister.SignExponent & 0x40 ) != 0 ? kmpRegister.SignExponent & 0x3F : 0;
             return (byte)exp;
         }
         

@@ -119,9 +119,9 @@ namespace Keystone.Utilities.Registers
         {
             get
             {
-                // Only the six exponent bits count, so the result is 0..63 whatever the sign bits
-                // are.
-                int exp = SignExp & 0x3F;
+                // Only a negative exponent (bit 6 set) gives decimals, then the six exponent bits
+                // count, so the result is 0..63; a positive exponent gives none.
+                int exp = ( SignExp & 0x40 ) != 0 ? SignExp & 0x3F : 0;
                 return (byte)exp;
             }
         }

@@ -152,8 +152,8 @@ namespace ReportMC603.Common.ExcelExport
             // If the worksheet does not contain a row with the specified row index,
             // insert one.
             Row row;
-            // An existing row with this index is reused. A new row is appended at the end of
-            // sheetData, so it falls out of row order if a row with a higher index already exists.
+            // An existing row with this index is reused. A new row goes before the first row with
+            // a higher index, or at the end of sheetData if there is none, so rows stay in order.
             if (sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).Count() != 0)
             {
                 row = sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First();
@@ -164,7 +164,7 @@ namespace ReportMC603.Common.ExcelExport
                 {
                     RowIndex = rowIndex
                 };
-                sheetData.Append(row);
+                sheetData.InsertBefore(row, sheetData.Elements<Row>().FirstOrDefault(r => r.RowIndex > rowIndex));
             }
 
             // If there is not a cell with the specified reference,
